@@ -1,0 +1,8 @@
+namespace HackAlarm.Services
+{
+    class Sms
+    {
+        public string ToNumber { get; set; }
+        public string SmsMessage { get; set; }
+    }
+}
