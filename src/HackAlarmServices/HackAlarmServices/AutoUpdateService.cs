@@ -186,6 +186,7 @@ namespace HackAlarm.Services
                 log.Info(string.Format("Latest Available Version is greater. CurrentVersion: {0} LatestVersion: {1}", currentVersion.ToString(), latestVersion.ToString()));
                 IsNewVersionAvailable = true;
                 IsVersionUpToDate = false;
+                OnNewVersionAvailableForDownload(new EventArgs());
 
             }
             else
