@@ -75,7 +75,7 @@ namespace HackAlarm.Services
 
         void GetGeoIpInfo(string strIP)
         {
-            string strRequestUrl = "https://freegeoip.net/json/" + strIP;
+            string strRequestUrl = Properties.Resources.GeoIpUrl + strIP;
 
             log.DebugFormat("Making web request: {0}", strRequestUrl);
             try

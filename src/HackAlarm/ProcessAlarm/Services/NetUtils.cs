@@ -27,7 +27,7 @@ namespace HackAlarm.Services
             {
                 using (Socket testSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 0))
                 {
-                    testSocket.Connect("www.google.com", 65530);
+                    testSocket.Connect(Properties.Resources.OutboundProbeHost, 65530);
                     result = ((IPEndPoint)testSocket.LocalEndPoint).Address;
                 }
             }
@@ -49,7 +49,7 @@ namespace HackAlarm.Services
             {
                 using (Socket testSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 0))
                 {
-                    testSocket.Connect("www.google.com", 65530);
+                    testSocket.Connect(Properties.Resources.OutboundProbeHost, 65530);
                     IPAddress localIP = ((IPEndPoint)testSocket.LocalEndPoint).Address;
                     log.DebugFormat("localIP: {0}", localIP.ToString());
 
