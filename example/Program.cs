@@ -24,8 +24,9 @@ namespace HackAlarm.Example
                 return 1;
             }
 
-            log4net.Config.BasicConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()));
-            ((Hierarchy)LogManager.GetRepository(Assembly.GetEntryAssembly())).Root.Level = Level.Info;
+            Hierarchy logRepository = (Hierarchy)LogManager.GetRepository(Assembly.GetEntryAssembly());
+            log4net.Config.BasicConfigurator.Configure(logRepository);
+            logRepository.Root.Level = Level.Info;
 
             WhitelistIPsService.Instance.LoadFromDisk();
             NotificationSettings.Instance.EmailAddresses = new List<string> { args[0] };

@@ -36,13 +36,13 @@ namespace HackAlarm.Services.Tests
 
         private IList<JObject> WaitForAlerts(int count)
         {
-            IList<JObject> alerts = TestEnvironment.OutboxMessages(email).Concat(TestEnvironment.OutboxMessages(sms)).ToList();
-            for (int i = 0; i < 50 && alerts.Count < count; i++)
+            for (int i = 0; ; i++)
             {
+                IList<JObject> alerts = TestEnvironment.OutboxMessages(email).Concat(TestEnvironment.OutboxMessages(sms)).ToList();
+                if (alerts.Count >= count || i == 50)
+                    return alerts;
                 Thread.Sleep(100);
-                alerts = TestEnvironment.OutboxMessages(email).Concat(TestEnvironment.OutboxMessages(sms)).ToList();
             }
-            return alerts;
         }
 
         [Fact]
