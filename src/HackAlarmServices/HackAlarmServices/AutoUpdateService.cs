@@ -125,8 +125,7 @@ namespace HackAlarm.Services
             {
                 try
                 {
-                    string data = (string)e.Result;
-                    ProcessVersionFile(data);
+                    ProcessVersionFile(e.Result);
 
                 }
                 catch (Exception ex)

@@ -15,7 +15,7 @@ namespace HackAlarm.Services
                 return 0;
             }
 
-            return (uint)idleTime / 1000;
+            return idleTime / 1000;
         }
 
         // this method returns the elapsed milliseconds

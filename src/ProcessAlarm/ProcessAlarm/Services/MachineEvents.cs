@@ -113,7 +113,7 @@ namespace HackAlarm.Services
         {
             get
             {
-                return ((this.screenSaverState == ScreenSaverState.On) ? true : false);
+                return this.screenSaverState == ScreenSaverState.On;
             }
         }
         #endregion
@@ -200,8 +200,8 @@ namespace HackAlarm.Services
             log.DebugFormat("User idle time: {0}", timeSinceLastActivity);
                 
             //check if we switch from active to inactive
-            if (((bool)this.IsUserActive) &&
-                (timeSinceLastActivity > (TimeSpan)TimeSpan.FromSeconds(this.InactiveSeconds)))
+            if (this.IsUserActive &&
+                (timeSinceLastActivity > TimeSpan.FromSeconds(this.InactiveSeconds)))
             {
                 this.IsUserActive = false;
                 this.activityStopWatch.Stop();
@@ -211,8 +211,8 @@ namespace HackAlarm.Services
                 this.OnUserIdleStateChanged(new EventArgs());
 
             }//check if we switch from inactive to active
-            else if (!((bool)this.IsUserActive) &&
-                (timeSinceLastActivity < (TimeSpan)TimeSpan.FromSeconds(this.InactiveSeconds)))
+            else if (!this.IsUserActive &&
+                (timeSinceLastActivity < TimeSpan.FromSeconds(this.InactiveSeconds)))
             {
                 this.IsUserActive = true;
                 this.activityStopWatch.Stop();

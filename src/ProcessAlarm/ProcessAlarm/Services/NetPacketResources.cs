@@ -130,7 +130,7 @@ namespace HackAlarm.Services
             foreach (string ip in this.UniqueTargetIPs.Keys)
             {
                 NetAddressItem item = new NetAddressItem(ip);
-                item.LastRequestTime =  (DateTime)UniqueTargetIPs[ip];
+                item.LastRequestTime = UniqueTargetIPs[ip];
 
                 if (bPopulateGeoIpInfo && hGeoIpInfo.ContainsKey(ip))
                 {
