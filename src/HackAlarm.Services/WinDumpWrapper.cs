@@ -142,7 +142,7 @@ namespace HackAlarm.Services
 
         private void ProcessMessage(string msg)
         {
-            if (msg == null || String.IsNullOrEmpty(msg))
+            if (String.IsNullOrEmpty(msg))
                 return;
 
             string regPattern = @"IP ((?:\d{1,3}\.){3}\d{1,3})\.(\d+) > ((?:\d{1,3}\.){3}\d{1,3})\.(\d+): (tcp|UDP)";

@@ -16,8 +16,7 @@ namespace HackAlarm.Services
                 var json = JsonConvert.SerializeObject(data);
                 retData = wc.UploadString(webApiUrl, json);
             }
-            dynamic retObj = JsonConvert.DeserializeObject(retData);
-            return retObj;
+            return JsonConvert.DeserializeObject(retData);
         }
 
         public static void WebApiPostAsync(Uri webApiUrl, object data)
@@ -47,8 +46,7 @@ namespace HackAlarm.Services
             }
 
             var retData = wc.DownloadString($"{webApiUrl}?{args}");
-            dynamic retObj = JsonConvert.DeserializeObject(retData);
-            return retObj;
+            return JsonConvert.DeserializeObject(retData);
         }
     }
 }

@@ -61,7 +61,6 @@ namespace HackAlarm.Services
         {
             try
             {
-                int threadId = Thread.CurrentThread.ManagedThreadId;
                 State data = (State)state;
                 log.DebugFormat("Getting geoip for: {0}", data.Ip);
                 GetGeoIpInfo(data.Ip);

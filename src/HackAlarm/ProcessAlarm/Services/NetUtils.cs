@@ -116,7 +116,7 @@ namespace HackAlarm.Services
 
         public static string GetReverseDNS(string ip, int millisecondsTimeout = 10000)
         {
-            if (ip == null || string.IsNullOrEmpty(ip))
+            if (string.IsNullOrEmpty(ip))
                 return "";
  
             List<string> temp = new List<string>(ip.Split('.'));
@@ -215,8 +215,7 @@ namespace HackAlarm.Services
 
         public static string GetHostEntry_SLOW(string sIP)
         {
-            string result = sIP;
-            return result;
+            return sIP;
          }
 
 

@@ -78,8 +78,7 @@ namespace HackAlarm.Services
 
         private string GetHostStringByIp(string sIP)
         {
-            string result = NetUtils.GetReverseDNS(sIP, 10000);
-            return result;
+            return NetUtils.GetReverseDNS(sIP, 10000);
         }
 
     }
