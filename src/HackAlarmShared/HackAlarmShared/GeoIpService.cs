@@ -13,7 +13,7 @@ namespace HackAlarm.Services
         private ManualResetEvent _doneEvent = new ManualResetEvent(false);
 
         private readonly static log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        int _numerOfThreadsNotYetCompleted = 0;
+        int _numberOfThreadsNotYetCompleted = 0;
         IDictionary<string, GeoIpInfo> mapIPs2GeoIpInfos;
 
         public IDictionary<string, GeoIpInfo> GetGeoIpInfoBulk(IList<string> listIPs)
@@ -40,7 +40,7 @@ namespace HackAlarm.Services
 
             _doneEvent = new ManualResetEvent(false);
 
-            Interlocked.Exchange(ref _numerOfThreadsNotYetCompleted, listLen);
+            Interlocked.Exchange(ref _numberOfThreadsNotYetCompleted, listLen);
 
             for (int i = 0; i < listLen; i++)
             {
@@ -67,7 +67,7 @@ namespace HackAlarm.Services
             }
             finally
             {
-                if (Interlocked.Decrement(ref _numerOfThreadsNotYetCompleted) == 0)
+                if (Interlocked.Decrement(ref _numberOfThreadsNotYetCompleted) == 0)
                     _doneEvent.Set(); 
             }
         }

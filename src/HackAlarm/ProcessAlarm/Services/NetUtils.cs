@@ -119,9 +119,9 @@ namespace HackAlarm.Services
             if (string.IsNullOrEmpty(ip))
                 return "";
  
-            List<string> temp = new List<string>(ip.Split('.'));
-            temp.Reverse();
-            string result = DnsGetPtrRecord(string.Join(".", temp.ToArray()) + ".in-addr.arpa");
+            List<string> octets = new List<string>(ip.Split('.'));
+            octets.Reverse();
+            string result = DnsGetPtrRecord(string.Join(".", octets.ToArray()) + ".in-addr.arpa");
             if (result == null)
             {
                 result = ip;

@@ -119,12 +119,12 @@ namespace HackAlarm.Services
             NetAddresses = new List<NetAddressItem>();
 
             //Lookup all IPs at once to make it faster
-            IList<string> listIPS = new List<string>(this.UniqueTargetIPs.Keys);
+            IList<string> listIPs = new List<string>(this.UniqueTargetIPs.Keys);
             IDictionary<string, HackAlarm.SharedProject.GeoIpInfo> hGeoIpInfo = new Dictionary<string, HackAlarm.SharedProject.GeoIpInfo>();
             if (bPopulateGeoIpInfo)
             {
                 GeoIpService geoIpService = new GeoIpService();
-                hGeoIpInfo = geoIpService.GetGeoIpInfoBulk(listIPS);
+                hGeoIpInfo = geoIpService.GetGeoIpInfoBulk(listIPs);
             }
 
             foreach (string ip in this.UniqueTargetIPs.Keys)
